@@ -14,7 +14,7 @@ sealed class BodySelector { public ulong Selected { get; private set; } public b
  // first seen at 500 ms is selected on the first update at or after 1500 ms, and a change of id
  // restarts the wait.
  if(candidate!=ids[0]){candidate=ids[0];time=now;return 0;}if(now-time<1000)return 0;Selected=candidate;seen=now;candidate=0;return Selected;}}
-static class Bridge { static readonly System.Web.Script.Serialization.JavaScriptSerializer Json=new System.Web.Script.Serialization.JavaScriptSerializer();
+static partial class Bridge { static readonly System.Web.Script.Serialization.JavaScriptSerializer Json=new System.Web.Script.Serialization.JavaScriptSerializer();
  static string PrivateToken="";
  public static System.Action<string> Log=(string _)=>{}; public static System.Action<long> Expiry=(long _)=>{}; public static System.Action<System.Collections.Generic.Dictionary<Microsoft.Kinect.JointType,Microsoft.Kinect.Joint>> Preview=(d)=>{}; public static volatile bool Automatic; public static int ResetRequested;
  public static volatile int PreviewMode=1; public static System.Action<byte[],int,int> ImagePreview=(b,w,h)=>{};
