@@ -33,10 +33,10 @@ public sealed class SessionServer : IDisposable
     public string[] Lines { get { lock (lines) return lines.ToArray(); } }
 
     /// <summary>Downloads a pairing file from the server into a temporary file and returns its path.</summary>
-    public string Pairing(string query = "")
+    public string Pairing()
     {
         var path = Path.GetTempFileName();
-        using (var client = new WebClient()) File.WriteAllText(path, client.DownloadString("https://localhost:" + Port + "/pairing.json" + query));
+        using (var client = new WebClient()) File.WriteAllText(path, client.DownloadString("https://localhost:" + Port + "/pairing.json"));
         return path;
     }
 
