@@ -2,18 +2,18 @@ using System.Linq;
 /// <summary>
 /// Picks one tracking id from the visible bodies and holds it. Zero means nobody is selected.
 /// </summary>
-sealed class BodySelector { public ulong Selected { get; private set; } public bool AutoReacquire { get; set; } ulong candidate; long time, seen;
- public void Reset(){Selected=candidate=0;time=seen=0;}
+sealed class BodySelector { public ulong Selected { get; private set; } public bool AutoReacquire { get; set; } ulong candidate; long candidateSince, lastSeen;
+ public void Reset(){Selected=candidate=0;candidateSince=lastSeen=0;}
  /// <summary>
  /// Keeps the current person while their id is still tracked. Otherwise it refuses to pick while
  /// zero or several bodies are visible, and it refuses while a selection exists unless auto
  /// reacquire is on and the person has been gone for at least 2000 ms.
  /// </summary>
- public ulong Update(ulong[] ids,long now){if(Selected!=0&&ids.Contains(Selected)){seen=now;candidate=0;return Selected;}if(ids.Length!=1||(Selected!=0&&(!AutoReacquire||now-seen<2000))){candidate=0;return 0;}
+ public ulong Update(ulong[] ids,long now){if(Selected!=0&&ids.Contains(Selected)){lastSeen=now;candidate=0;return Selected;}if(ids.Length!=1||(Selected!=0&&(!AutoReacquire||now-lastSeen<2000))){candidate=0;return 0;}
  // A lone body must stay the same id for 1000 ms before it is selected. For example, a candidate
  // first seen at 500 ms is selected on the first update at or after 1500 ms, and a change of id
  // restarts the wait.
- if(candidate!=ids[0]){candidate=ids[0];time=now;return 0;}if(now-time<1000)return 0;Selected=candidate;seen=now;candidate=0;return Selected;}}
+ if(candidate!=ids[0]){candidate=ids[0];candidateSince=now;return 0;}if(now-candidateSince<1000)return 0;Selected=candidate;lastSeen=now;candidate=0;return Selected;}}
 static partial class Bridge { static readonly System.Web.Script.Serialization.JavaScriptSerializer Json=new System.Web.Script.Serialization.JavaScriptSerializer();
  static string PrivateToken="";
  public static System.Action<string> Log=(string _)=>{}; public static System.Action<long> Expiry=(long _)=>{}; public static System.Action<System.Collections.Generic.Dictionary<Microsoft.Kinect.JointType,Microsoft.Kinect.Joint>> Preview=(d)=>{}; public static volatile bool Automatic; public static int ResetRequested;
