@@ -34,7 +34,7 @@ static async System.Threading.Tasks.Task<System.Collections.Generic.Dictionary<s
  var join=(System.Collections.Generic.Dictionary<string,object>)config["join"];PrivateToken=(string)join["token"];if((string)join["role"]!="sensor"||(string)join["type"]!="join")throw new System.ArgumentException("Invalid pairing");
  // Takes the first dot-separated token segment and turns base64url into padded base64. For
  // example, a length of 10 is padded to 12.
- var payload=((string)join["token"]).Split('.')[0].Replace('-','+').Replace('_','/');payload=payload.PadRight((payload.Length+3)/4*4,'=');
+ var payload=PrivateToken.Split('.')[0].Replace('-','+').Replace('_','/');payload=payload.PadRight((payload.Length+3)/4*4,'=');
  var claims=Json.Deserialize<System.Collections.Generic.Dictionary<string,object>>(System.Text.Encoding.UTF8.GetString(System.Convert.FromBase64String(payload)));
  // The token must expire within the next 10800 seconds (three hours). Otherwise the run is refused
  // before connecting.
@@ -77,7 +77,7 @@ static async System.Threading.Tasks.Task<System.Collections.Generic.Dictionary<s
      using(var frame=reader.AcquireLatestFrame()){if(frame!=null){sdkFrames++;lastSdk=clock.ElapsedMilliseconds;frame.GetAndRefreshBodyData(bodies);var available=bodies.Where(b=>b!=null&&b.IsTracked).ToArray();bodyCount=available.Length;var before=selector.Selected;ulong tracked=selector.Update(available.Select(b=>b.TrackingId).ToArray(),clock.ElapsedMilliseconds);if(tracked!=0&&before!=tracked)Log("[SYREREX] Person selected/reacquired. New tracking segment.");var body=available.FirstOrDefault(b=>b.TrackingId==tracked);
       // The status text explains why no frame is being sent. "press_R_to_reselect" means a person
       // was selected earlier and manual reselection is required.
-      if(body!=null){Preview(body.Joints.ToDictionary(p=>p.Key,p=>p.Value));};if(body==null){Preview(null);trackedJoints=0;state=available.Length==0?"no_body":available.Length>1?"multiple_bodies":(selector.Selected!=0&&!selector.AutoReacquire?"press_R_to_reselect":"acquiring_person");}else{
+      if(body!=null){Preview(body.Joints.ToDictionary(p=>p.Key,p=>p.Value));}if(body==null){Preview(null);trackedJoints=0;state=available.Length==0?"no_body":available.Length>1?"multiple_bodies":(selector.Selected!=0&&!selector.AutoReacquire?"press_R_to_reselect":"acquiring_person");}else{
        // Fifteen or more fully tracked joints out of 25 counts as good tracking.
        trackedJoints=body.Joints.Count(p=>p.Value.TrackingState==Microsoft.Kinect.TrackingState.Tracked);state=trackedJoints>=15?"tracking":"weak_tracking";
        var joints=body.Joints.ToDictionary(p=>p.Key.ToString(),p=>(object)new {x=p.Value.Position.X,y=p.Value.Position.Y,z=p.Value.Position.Z,tracking_state=(int)p.Value.TrackingState});
@@ -92,7 +92,7 @@ static async System.Threading.Tasks.Task<System.Collections.Generic.Dictionary<s
      // 8.0 fps.
      if(clock.ElapsedMilliseconds-lastLog>=5000){double seconds=(clock.ElapsedMilliseconds-lastLog)/1000.0;Log("[SYREREX] SDK fps="+((sdkFrames-prevSdk)/seconds).ToString("F1")+" | sent fps="+((frameNumber-prevSent)/seconds).ToString("F1")+" | bodies="+bodyCount+" | tracked joints="+trackedJoints+"/25 | sensor="+sensor.IsAvailable+" | "+state);prevSdk=sdkFrames;prevSent=frameNumber;lastLog=clock.ElapsedMilliseconds;}
      // The 65 ms pause limits the loop to roughly 15 iterations per second.
-     await System.Threading.Tasks.Task.Delay(65,cancel.Token);message=null;
+     await System.Threading.Tasks.Task.Delay(65,cancel.Token);
     }
    }finally{cancel.Cancel();ws.Abort();try{await receiver;}catch(System.OperationCanceledException){}catch(System.Net.WebSockets.WebSocketException){}}
   }}}}
