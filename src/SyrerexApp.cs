@@ -1,4 +1,4 @@
-using System; using System.Collections.Generic; using System.Collections.ObjectModel; using System.Diagnostics; using System.IO; using System.Linq; using System.Security.Cryptography; using System.Text; using System.Threading; using System.Threading.Tasks; using System.Windows; using System.Windows.Controls; using System.Windows.Media; using System.Runtime.InteropServices;
+using System; using System.Windows;
 sealed class SyrerexApp : Application {
  /// <summary>
  /// With "--render-test" and an output path, the window is drawn off screen to a PNG and the app
